@@ -25,7 +25,7 @@ namespace Microsoft.VisualStudio.ProjectSystem
                 properties[property.Name.LocalName] = property.Value;
             }
 
-            foreach (XElement item in document.Root.Elements().Where(e => e.Name.LocalName == "ItemGroup").Elements())
+            foreach (XElement item in document.Root.Elements().Where(e => e.Name.LocalName == "ItemGroup").Elements().Where(e => e.Attribute("Include") != null))
             {
                 items.Add(new ProjectItem(item, directory));
             }
@@ -70,7 +70,7 @@ namespace Microsoft.VisualStudio.ProjectSystem
             {
                 ItemType = element.Name.LocalName;
                 ItemName = (string)element.Attribute("Include");
-                File = Path.GetFullPath(Path.Combine(directory, ItemName));
+                File = Path.GetFullPath(Path.Combine(directory, ItemName.Replace('\\', Path.DirectorySeparatorChar)));
                 foreach (XElement value in element.Elements())
                 {
                     metadata[value.Name.LocalName] = value.Value;

@@ -145,6 +145,15 @@ namespace cmajor.Tests
         }
 
         [Fact]
+        public async Task AnItemWrittenWithBackslashesBesideAnItemRemovalReadsTheFilesFullPath()
+        {
+            ConfiguredProject project = Open("<ItemGroup><CmCompile Include='src\\main.cm' /><None Remove='obj\\**' /></ItemGroup>");
+            var rules = new CmajorSourceRules(project, Catalogs(project), "File", Item(project, "CmCompile"));
+            Assert.Equal("src\\main.cm", await Value(rules.Identity));
+            Assert.Equal(Path.Combine(directory, "src", "main.cm"), await Value(rules.FullPath));
+        }
+
+        [Fact]
         public async Task TheProjectsOwnRuleIsReadBeforeTheEmbeddedOne()
         {
             // The project's rule persists SccProvider as ProviderName; SccAuxPath it lacks.
