@@ -150,20 +150,20 @@ namespace cmajor
         {
             get
             {
-                var rule1 = rule;
-                if (rule1 == null) { rule1 = this.GeneratedFallbackRule; }
-                if (rule1 == null)
+                var rule = this.rule;
+                if (rule == null) { rule = this.GeneratedFallbackRule; }
+                if (rule == null)
                 {
                     return null;
                 }
-                IEvaluatedProperty property = rule1.GetProperty(CmDebuggerCommandProperty) as IEvaluatedProperty;
+                IEvaluatedProperty property = rule.GetProperty(CmDebuggerCommandProperty) as IEvaluatedProperty;
 
                 // This second read may cause the fallback to be built, even when a bound rule
                 // exists but does not define the property.
                 if (property == null && this.GeneratedFallbackRule != null)
                 {
-                    rule1 = this.GeneratedFallbackRule;
-                    property = rule1.GetProperty(CmDebuggerCommandProperty) as IEvaluatedProperty;
+                    rule = this.GeneratedFallbackRule;
+                    property = rule.GetProperty(CmDebuggerCommandProperty) as IEvaluatedProperty;
                 }
 
                 return property;
@@ -173,18 +173,18 @@ namespace cmajor
         {
             get
             {
-                var rule1 = rule;
-                if (rule1 == null) { rule1 = this.GeneratedFallbackRule; }
-                if (rule1 == null)
+                var rule = this.rule;
+                if (rule == null) { rule = this.GeneratedFallbackRule; }
+                if (rule == null)
                 {
                     return null;
                 }
-                IEvaluatedProperty property = rule1.GetProperty(CmDebuggerCommandArgumentsProperty) as IEvaluatedProperty;
+                IEvaluatedProperty property = rule.GetProperty(CmDebuggerCommandArgumentsProperty) as IEvaluatedProperty;
 
                 if (property == null && this.GeneratedFallbackRule != null)
                 {
-                    rule1 = this.GeneratedFallbackRule;
-                    property = rule1.GetProperty(CmDebuggerCommandArgumentsProperty) as IEvaluatedProperty;
+                    rule = this.GeneratedFallbackRule;
+                    property = rule.GetProperty(CmDebuggerCommandArgumentsProperty) as IEvaluatedProperty;
                 }
 
                 return property;
@@ -194,18 +194,18 @@ namespace cmajor
         {
             get
             {
-                var rule1 = rule;
-                if (rule1 == null) { rule1 = this.GeneratedFallbackRule; }
-                if (rule1 == null)
+                var rule = this.rule;
+                if (rule == null) { rule = this.GeneratedFallbackRule; }
+                if (rule == null)
                 {
                     return null;
                 }
-                IEvaluatedProperty property = rule1.GetProperty(CmDebuggerWorkingDirectoryProperty) as IEvaluatedProperty;
+                IEvaluatedProperty property = rule.GetProperty(CmDebuggerWorkingDirectoryProperty) as IEvaluatedProperty;
 
                 if (property == null && this.GeneratedFallbackRule != null)
                 {
-                    rule1 = this.GeneratedFallbackRule;
-                    property = rule1.GetProperty(CmDebuggerWorkingDirectoryProperty) as IEvaluatedProperty;
+                    rule = this.GeneratedFallbackRule;
+                    property = rule.GetProperty(CmDebuggerWorkingDirectoryProperty) as IEvaluatedProperty;
                 }
 
                 return property;
@@ -218,18 +218,18 @@ namespace cmajor
         {
             get
             {
-                var rule1 = rule;
-                if (rule1 == null) { rule1 = this.GeneratedFallbackRule; }
-                if (rule1 == null)
+                var rule = this.rule;
+                if (rule == null) { rule = this.GeneratedFallbackRule; }
+                if (rule == null)
                 {
                     return null;
                 }
-                IEvaluatedProperty property = rule1.GetProperty(CmDebuggerDebuggerAttachProperty) as IEvaluatedProperty;
+                IEvaluatedProperty property = rule.GetProperty(CmDebuggerDebuggerAttachProperty) as IEvaluatedProperty;
 
                 if (property == null && this.GeneratedFallbackRule != null)
                 {
-                    rule1 = this.GeneratedFallbackRule;
-                    property = rule1.GetProperty(CmDebuggerDebuggerAttachProperty) as IEvaluatedProperty;
+                    rule = this.GeneratedFallbackRule;
+                    property = rule.GetProperty(CmDebuggerDebuggerAttachProperty) as IEvaluatedProperty;
                 }
 
                 return property;

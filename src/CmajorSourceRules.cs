@@ -160,20 +160,20 @@ namespace cmajor
         {
             get
             {
-                var rule1 = rule;
-                if (rule1 == null) { rule1 = this.GeneratedFallbackRule; }
-                if (rule1 == null)
+                var rule = this.rule;
+                if (rule == null) { rule = this.GeneratedFallbackRule; }
+                if (rule == null)
                 {
                     return null;
                 }
-                IEvaluatedProperty property = rule1.GetProperty(IdentityProperty) as IEvaluatedProperty;
+                IEvaluatedProperty property = rule.GetProperty(IdentityProperty) as IEvaluatedProperty;
 
                 // This second read may cause the fallback to be built, even when a bound rule
                 // exists but does not define the property.
                 if (property == null && this.GeneratedFallbackRule != null)
                 {
-                    rule1 = this.GeneratedFallbackRule;
-                    property = rule1.GetProperty(IdentityProperty) as IEvaluatedProperty;
+                    rule = this.GeneratedFallbackRule;
+                    property = rule.GetProperty(IdentityProperty) as IEvaluatedProperty;
                 }
 
                 return property;
@@ -186,18 +186,18 @@ namespace cmajor
         {
             get
             {
-                var rule1 = rule;
-                if (rule1 == null) { rule1 = this.GeneratedFallbackRule; }
-                if (rule1 == null)
+                var rule = this.rule;
+                if (rule == null) { rule = this.GeneratedFallbackRule; }
+                if (rule == null)
                 {
                     return null;
                 }
-                IEvaluatedProperty property = rule1.GetProperty(FullPathProperty) as IEvaluatedProperty;
+                IEvaluatedProperty property = rule.GetProperty(FullPathProperty) as IEvaluatedProperty;
 
                 if (property == null && this.GeneratedFallbackRule != null)
                 {
-                    rule1 = this.GeneratedFallbackRule;
-                    property = rule1.GetProperty(FullPathProperty) as IEvaluatedProperty;
+                    rule = this.GeneratedFallbackRule;
+                    property = rule.GetProperty(FullPathProperty) as IEvaluatedProperty;
                 }
 
                 return property;
@@ -207,18 +207,18 @@ namespace cmajor
         {
             get
             {
-                var rule1 = rule;
-                if (rule1 == null) { rule1 = this.GeneratedFallbackRule; }
-                if (rule1 == null)
+                var rule = this.rule;
+                if (rule == null) { rule = this.GeneratedFallbackRule; }
+                if (rule == null)
                 {
                     return null;
                 }
-                IEvaluatedProperty property = rule1.GetProperty(VisibleProperty) as IEvaluatedProperty;
+                IEvaluatedProperty property = rule.GetProperty(VisibleProperty) as IEvaluatedProperty;
 
                 if (property == null && this.GeneratedFallbackRule != null)
                 {
-                    rule1 = this.GeneratedFallbackRule;
-                    property = rule1.GetProperty(VisibleProperty) as IEvaluatedProperty;
+                    rule = this.GeneratedFallbackRule;
+                    property = rule.GetProperty(VisibleProperty) as IEvaluatedProperty;
                 }
 
                 return property;
@@ -228,18 +228,18 @@ namespace cmajor
         {
             get
             {
-                var rule1 = rule;
-                if (rule1 == null) { rule1 = this.GeneratedFallbackRule; }
-                if (rule1 == null)
+                var rule = this.rule;
+                if (rule == null) { rule = this.GeneratedFallbackRule; }
+                if (rule == null)
                 {
                     return null;
                 }
-                IEvaluatedProperty property = rule1.GetProperty(DependentUponProperty) as IEvaluatedProperty;
+                IEvaluatedProperty property = rule.GetProperty(DependentUponProperty) as IEvaluatedProperty;
 
                 if (property == null && this.GeneratedFallbackRule != null)
                 {
-                    rule1 = this.GeneratedFallbackRule;
-                    property = rule1.GetProperty(DependentUponProperty) as IEvaluatedProperty;
+                    rule = this.GeneratedFallbackRule;
+                    property = rule.GetProperty(DependentUponProperty) as IEvaluatedProperty;
                 }
 
                 return property;
@@ -249,18 +249,18 @@ namespace cmajor
         {
             get
             {
-                var rule1 = rule;
-                if (rule1 == null) { rule1 = this.GeneratedFallbackRule; }
-                if (rule1 == null)
+                var rule = this.rule;
+                if (rule == null) { rule = this.GeneratedFallbackRule; }
+                if (rule == null)
                 {
                     return null;
                 }
-                IEvaluatedProperty property = rule1.GetProperty(LinkProperty) as IEvaluatedProperty;
+                IEvaluatedProperty property = rule.GetProperty(LinkProperty) as IEvaluatedProperty;
 
                 if (property == null && this.GeneratedFallbackRule != null)
                 {
-                    rule1 = this.GeneratedFallbackRule;
-                    property = rule1.GetProperty(LinkProperty) as IEvaluatedProperty;
+                    rule = this.GeneratedFallbackRule;
+                    property = rule.GetProperty(LinkProperty) as IEvaluatedProperty;
                 }
 
                 return property;

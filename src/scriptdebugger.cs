@@ -159,20 +159,20 @@ namespace cmajor
         {
             get
             {
-                var rule1 = rule;
-                if (rule1 == null) { rule1 = this.GeneratedFallbackRule; }
-                if (rule1 == null)
+                var rule = this.rule;
+                if (rule == null) { rule = this.GeneratedFallbackRule; }
+                if (rule == null)
                 {
                     return null;
                 }
-                IEvaluatedProperty property = rule1.GetProperty(RunCommandProperty) as IEvaluatedProperty;
+                IEvaluatedProperty property = rule.GetProperty(RunCommandProperty) as IEvaluatedProperty;
 
                 // This second read may cause the fallback to be built, even when a bound rule
                 // exists but does not define the property.
                 if (property == null && this.GeneratedFallbackRule != null)
                 {
-                    rule1 = this.GeneratedFallbackRule;
-                    property = rule1.GetProperty(RunCommandProperty) as IEvaluatedProperty;
+                    rule = this.GeneratedFallbackRule;
+                    property = rule.GetProperty(RunCommandProperty) as IEvaluatedProperty;
                 }
 
                 return property;
@@ -182,18 +182,18 @@ namespace cmajor
         {
             get
             {
-                var rule1 = rule;
-                if (rule1 == null) { rule1 = this.GeneratedFallbackRule; }
-                if (rule1 == null)
+                var rule = this.rule;
+                if (rule == null) { rule = this.GeneratedFallbackRule; }
+                if (rule == null)
                 {
                     return null;
                 }
-                IEvaluatedProperty property = rule1.GetProperty(RunCommandArgumentsProperty) as IEvaluatedProperty;
+                IEvaluatedProperty property = rule.GetProperty(RunCommandArgumentsProperty) as IEvaluatedProperty;
 
                 if (property == null && this.GeneratedFallbackRule != null)
                 {
-                    rule1 = this.GeneratedFallbackRule;
-                    property = rule1.GetProperty(RunCommandArgumentsProperty) as IEvaluatedProperty;
+                    rule = this.GeneratedFallbackRule;
+                    property = rule.GetProperty(RunCommandArgumentsProperty) as IEvaluatedProperty;
                 }
 
                 return property;
@@ -203,18 +203,18 @@ namespace cmajor
         {
             get
             {
-                var rule1 = rule;
-                if (rule1 == null) { rule1 = this.GeneratedFallbackRule; }
-                if (rule1 == null)
+                var rule = this.rule;
+                if (rule == null) { rule = this.GeneratedFallbackRule; }
+                if (rule == null)
                 {
                     return null;
                 }
-                IEvaluatedProperty property = rule1.GetProperty(RunWorkingDirectoryProperty) as IEvaluatedProperty;
+                IEvaluatedProperty property = rule.GetProperty(RunWorkingDirectoryProperty) as IEvaluatedProperty;
 
                 if (property == null && this.GeneratedFallbackRule != null)
                 {
-                    rule1 = this.GeneratedFallbackRule;
-                    property = rule1.GetProperty(RunWorkingDirectoryProperty) as IEvaluatedProperty;
+                    rule = this.GeneratedFallbackRule;
+                    property = rule.GetProperty(RunWorkingDirectoryProperty) as IEvaluatedProperty;
                 }
 
                 return property;
