@@ -245,7 +245,7 @@ namespace cmajor
                 return null;
             }
 
-            return catalog.BindToContext("Folder", file, itemType, itemName);
+            return catalog.BindToContext(SchemaName, file, itemType, itemName);
         }
 
         private static string GetContextFile(IProjectPropertiesContext propertiesContext)

@@ -295,7 +295,7 @@ namespace cmajor
                 return null;
             }
 
-            return catalog.BindToContext("None", file, itemType, itemName);
+            return catalog.BindToContext(SchemaName, file, itemType, itemName);
         }
 
         private static string GetContextFile(IProjectPropertiesContext propertiesContext)
