@@ -356,8 +356,7 @@ namespace cmajor
             this.configuredProject.Services.AdditionalRuleDefinitions.AddRuleDefinition(rule, "FallbackRuleCodeGenerationContext");
 
             var memoryOnlyCatalog = this.configuredProject.Services.PropertyPagesCatalog.GetMemoryOnlyCatalog("FallbackRuleCodeGenerationContext");
-            var fallbackRule = memoryOnlyCatalog.BindToContext(rule.Name, this.file, this.itemType, this.itemName);
-            this.fallbackRule = fallbackRule;
+            this.fallbackRule = memoryOnlyCatalog.BindToContext(rule.Name, this.file, this.itemType, this.itemName);
         }
     }
 }
