@@ -54,7 +54,7 @@ namespace cmajor
         /// <summary>
         /// Initializes a new instance of the <see cref="SourceControl" /> class.
         /// </summary>
-        /// <param name="rule">A <see cref="SourceControl" />.</param>
+        /// <param name="rule">A <see cref="IRule" />.</param>
         internal SourceControl(IRule rule)
         {
             this.rule = rule;
@@ -87,7 +87,7 @@ namespace cmajor
         /// <summary>
         /// Initializes a new instance of the <see cref="SourceControl" /> class.
         /// </summary>
-        /// <param name="rule">A <see cref="SourceControl" />.</param>
+        /// <param name="rule">A <see cref="IRule" />.</param>
         /// <param name="configuredProject">The configured project that provides services for this instance.  Cannot be <c>null</c>.</param>
         internal SourceControl(IRule rule, ConfiguredProject configuredProject)
             : this(rule)
@@ -132,11 +132,11 @@ namespace cmajor
         }
 
         /// <summary>
-        /// Gets the boundProperty to which this designer is bound.
+        /// Gets the rule to which this designer is bound.
         /// </summary>
         /// <remarks>
         /// This property allows procedural code to inspect information about the designer including
-        /// the file, item type, item name, effective boundProperty evaluated values, and more.
+        /// the file, item type, item name, effective rule evaluated values, and more.
         /// </remarks>
         public IRule Rule
         {
